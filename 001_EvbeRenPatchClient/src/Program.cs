@@ -97,7 +97,7 @@ namespace EvbeRen.Patch.Client
         /// </summary>
         private static bool ProcessFiles(XDocument Names)
         {
-            foreach (XElement Item in Names.Elements("Elements").Elements("Files").Where(x => x.Name == "File"))
+            foreach (XElement Item in Names.Elements("Elements").Elements("Files").Elements().Where(x => x.Name == "File"))
             {                
                 XElement SourceFileName = Item.Elements().FirstOrDefault(x => x.Name == "SourceFileName");
                 XElement DestinationFileName = Item.Elements().FirstOrDefault(x => x.Name == "DestinationFileName");
@@ -331,7 +331,7 @@ namespace EvbeRen.Patch.Client
         /// </summary>
         private static bool ProcessFolders(XDocument Names)
         {
-            foreach (XElement Item in Names.Elements("Elements").Elements("Folders").Where(x => x.Name == "Folder"))
+            foreach (XElement Item in Names.Elements("Elements").Elements("Folders").Elements().Where(x => x.Name == "Folder"))
             {
                 XElement SourceFolder = Item.Elements().FirstOrDefault(x => x.Name == "SourceFolder");
                 XElement DestinationFolder = Item.Elements().FirstOrDefault(x => x.Name == "DestinationFolder");
@@ -467,9 +467,7 @@ namespace EvbeRen.Patch.Client
                         
                         if (DestinationFolder == null) 
                         {
-                            // The message reuses the file wording, but this check is for
-                            // DestinationFolder.
-                            Console.WriteLine("There wasn't a DestinationFileName in setup"); 
+                            Console.WriteLine("There wasn't a DestinationFolder in setup"); 
                             Console.ReadKey(); return false; 
                         }
 

@@ -421,7 +421,7 @@ namespace EvbeRen.UnPatch.Client
 
                         if (DestinationFolder == null)
                         {
-                            Console.WriteLine("There wasn't a DestinationFileName in setup");
+                            Console.WriteLine("There wasn't a DestinationFolder in setup");
                             Console.ReadKey();
                             return false;
                         }
