@@ -24,7 +24,7 @@ namespace EvbeRen.Patch.Client
             // True only when no command-line arguments were given; the final ReadKey then holds
             // the window open for an interactive run, while a run with arguments exits without
             // waiting.
-            bool IsArgs = args.Any() ? false : true;
+            bool WaitForKey = !args.Any();
 
             // Relative path, resolved against the current directory, not the executable's folder;
             // a missing or malformed file throws here before any check.
@@ -51,7 +51,7 @@ namespace EvbeRen.Patch.Client
             
             Console.WriteLine("Patch Completed Successful");
             
-            if (IsArgs)
+            if (WaitForKey)
                 Console.ReadKey();
         }
 

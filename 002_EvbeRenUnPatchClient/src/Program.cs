@@ -20,7 +20,7 @@ namespace EvbeRen.UnPatch.Client
 
             // True only when the program is started with no arguments. It only controls the pause
             // after success, because error paths always wait for a key.
-            bool IsSilent = !args.Any();
+            bool WaitForKey = !args.Any();
 
             // Relative path, resolved against the current working directory. A missing or
             // malformed file throws here before any change is made.
@@ -49,7 +49,7 @@ namespace EvbeRen.UnPatch.Client
                 if( ProcessFolders( Names ) )
                 {
                     Console.WriteLine("UnPatch Completed Successful");
-                    if( IsSilent )
+                    if( WaitForKey )
                         Console.ReadKey();
                 }
             }
