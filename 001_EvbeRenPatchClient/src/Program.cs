@@ -28,26 +28,26 @@ namespace EvbeRen.Patch.Client
 
             // Relative path, resolved against the current directory, not the executable's folder;
             // a missing or malformed file throws here before any check.
-            XDocument Names = XDocument.Load("Setup.xml");
+            XDocument Setup = XDocument.Load("Setup.xml");
 
             // Both the root "Elements" element and its PatchVersion attribute are required,
             // because every backup name depends on that version.
-            if (!Names.Elements("Elements").Any() || !Names.Elements("Elements").FirstOrDefault().Attributes().Any(x => x.Name == "PatchVersion"))
+            if (!Setup.Elements("Elements").Any() || !Setup.Elements("Elements").FirstOrDefault().Attributes().Any(x => x.Name == "PatchVersion"))
             {
                 Console.WriteLine("Couldn't find the 'Elements' in the xml or the attribute 'PatchVersion'");
                 Console.ReadKey();
                 return;
             }
 
-            Version = Names.Elements("Elements").FirstOrDefault().Attributes().FirstOrDefault(x=>x.Name == "PatchVersion").Value;
+            Version = Setup.Elements("Elements").FirstOrDefault().Attributes().FirstOrDefault(x=>x.Name == "PatchVersion").Value;
                                     
             Console.WriteLine("Version " + Version);           
 
             // Files run before folders; a failure in the file stage returns before any folder
             // entry is touched.
-            if (!ProcessFiles(Names)) return;
+            if (!ProcessFiles(Setup)) return;
           
-            if (!ProcessFolders(Names)) return;
+            if (!ProcessFolders(Setup)) return;
             
             Console.WriteLine("Patch Completed Successful");
             
@@ -95,9 +95,9 @@ namespace EvbeRen.Patch.Client
         /// after printing it and waiting for a key. Items that would overwrite an existing target
         /// or backup are reported as "NOK" and skipped, and the loop carries on.
         /// </summary>
-        private static bool ProcessFiles(XDocument Names)
+        private static bool ProcessFiles(XDocument Setup)
         {
-            foreach (XElement Item in Names.Elements("Elements").Elements("Files").Elements().Where(x => x.Name == "File"))
+            foreach (XElement Item in Setup.Elements("Elements").Elements("Files").Elements().Where(x => x.Name == "File"))
             {                
                 XElement SourceFileName = Item.Elements().FirstOrDefault(x => x.Name == "SourceFileName");
                 XElement DestinationFileName = Item.Elements().FirstOrDefault(x => x.Name == "DestinationFileName");
@@ -329,9 +329,9 @@ namespace EvbeRen.Patch.Client
         /// Same flow as ProcessFiles, applied to Folder entries under Elements/Folders. The
         /// destination prefix is resolved the same way, and the same "NOK" skip rules apply.
         /// </summary>
-        private static bool ProcessFolders(XDocument Names)
+        private static bool ProcessFolders(XDocument Setup)
         {
-            foreach (XElement Item in Names.Elements("Elements").Elements("Folders").Elements().Where(x => x.Name == "Folder"))
+            foreach (XElement Item in Setup.Elements("Elements").Elements("Folders").Elements().Where(x => x.Name == "Folder"))
             {
                 XElement SourceFolder = Item.Elements().FirstOrDefault(x => x.Name == "SourceFolder");
                 XElement DestinationFolder = Item.Elements().FirstOrDefault(x => x.Name == "DestinationFolder");

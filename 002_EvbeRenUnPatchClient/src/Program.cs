@@ -24,11 +24,11 @@ namespace EvbeRen.UnPatch.Client
 
             // Relative path, resolved against the current working directory. A missing or
             // malformed file throws here before any change is made.
-            XDocument Names = XDocument.Load("Setup.xml");
+            XDocument Setup = XDocument.Load("Setup.xml");
 
             // The document root must be named "Elements" and carry PatchVersion. Otherwise nothing
             // is touched.
-            if( !Names.Elements("Elements").Any() || !Names.Elements("Elements").FirstOrDefault().Attributes().Any( x=> x.Name == "PatchVersion" ))
+            if( !Setup.Elements("Elements").Any() || !Setup.Elements("Elements").FirstOrDefault().Attributes().Any( x=> x.Name == "PatchVersion" ))
             {
                 Console.WriteLine("Couldn't find the 'Elements' in the xml or the attribute 'PatchVersion'");
                 Console.ReadKey();
@@ -36,7 +36,7 @@ namespace EvbeRen.UnPatch.Client
             }
             else
             {
-                Version = Names.Elements("Elements").FirstOrDefault().Attributes().FirstOrDefault(x => x.Name == "PatchVersion").Value;
+                Version = Setup.Elements("Elements").FirstOrDefault().Attributes().FirstOrDefault(x => x.Name == "PatchVersion").Value;
             }
 
             Console.WriteLine("Version " + Version);
@@ -44,9 +44,9 @@ namespace EvbeRen.UnPatch.Client
             // Files are always handled before folders. Folders run only if every file entry
             // finished without a fatal error. A failure leaves the later entries of both kinds
             // untouched.
-            if( ProcessFiles(Names) )
+            if( ProcessFiles(Setup) )
             {
-                if( ProcessFolders( Names ) )
+                if( ProcessFolders( Setup ) )
                 {
                     Console.WriteLine("UnPatch Completed Successful");
                     if( WaitForKey )
@@ -56,11 +56,11 @@ namespace EvbeRen.UnPatch.Client
 
         }
 
-        static private bool ProcessFiles(XDocument Names)
+        static private bool ProcessFiles(XDocument Setup)
         {
             // Only direct children named File under Elements/Files are processed, in document
             // order. An empty or absent Files list returns true.
-            foreach (var file in Names.Elements("Elements").Elements("Files").Elements().Where(x=> x.Name == "File"))
+            foreach (var file in Setup.Elements("Elements").Elements("Files").Elements().Where(x=> x.Name == "File"))
             {
                 XElement SourceFileName = file.Elements().FirstOrDefault(x => x.Name == "SourceFileName");
                 XElement DestinationFileName = file.Elements().FirstOrDefault(x => x.Name == "DestinationFileName");
@@ -267,11 +267,11 @@ namespace EvbeRen.UnPatch.Client
             return true;
         }
 
-        static private bool ProcessFolders(XDocument Names)
+        static private bool ProcessFolders(XDocument Setup)
         {
             // Only direct children named Folder under Elements/Folders are processed, in document
             // order. An empty list returns true.
-            foreach (var folder in Names.Elements("Elements").Elements("Folders").Elements().Where(x => x.Name == "Folder"))
+            foreach (var folder in Setup.Elements("Elements").Elements("Folders").Elements().Where(x => x.Name == "Folder"))
             {
                 XElement SourceFolder = folder.Elements().FirstOrDefault(x => x.Name == "SourceFolder");
                 XElement DestinationFolder = folder.Elements().FirstOrDefault(x => x.Name == "DestinationFolder");
