@@ -110,8 +110,8 @@ namespace EvbeRen.Patch.Client
                 XAttribute EvbeRenVersion = Item.Attributes().FirstOrDefault(x => x.Name == "EvbeRenVersion");
                 XAttribute KeyValue = Item.Attributes().FirstOrDefault(x => x.Name == "AttachKeyValuePathToDestination");
 
-                bool AttachSomething = false;
-                string KeyValueName = "";
+                bool AttachKeyValuePathToDestination = false;
+                string DestinationAdditionValue = "";
 
                 if (EvbeRenVersion != null && KeyValue != null)
                 {
@@ -141,8 +141,8 @@ namespace EvbeRen.Patch.Client
                         return false;
                     }
 
-                    KeyValueName = EnvironmentElement.Value;
-                    AttachSomething = true;
+                    DestinationAdditionValue = EnvironmentElement.Value;
+                    AttachKeyValuePathToDestination = true;
                 }
 
                 // Every entry needs an Operation. An unknown value matches no case and is passed
@@ -181,8 +181,8 @@ namespace EvbeRen.Patch.Client
 
                         // This rewrites the element's value in the loaded XML document. The change
                         // lives only in memory, because the setup file is never saved back.
-                        if(AttachSomething)
-                            DestinationPath.Value = KeyValueName + DestinationPath.Value;
+                        if(AttachKeyValuePathToDestination)
+                            DestinationPath.Value = DestinationAdditionValue + DestinationPath.Value;
 
                         if (!Directory.Exists(DestinationPath.Value)) 
                         { 
@@ -241,8 +241,8 @@ namespace EvbeRen.Patch.Client
                             return false; 
                         }
 
-                        if (AttachSomething)
-                            DestinationFileName.Value = KeyValueName + DestinationFileName.Value;
+                        if (AttachKeyValuePathToDestination)
+                            DestinationFileName.Value = DestinationAdditionValue + DestinationFileName.Value;
                                                 
                         if (!File.Exists(DestinationFileName.Value)) 
                         { 
@@ -288,8 +288,8 @@ namespace EvbeRen.Patch.Client
                             return false; 
                         }
 
-                        if (AttachSomething)
-                            DestinationFileName.Value = KeyValueName + DestinationFileName.Value;
+                        if (AttachKeyValuePathToDestination)
+                            DestinationFileName.Value = DestinationAdditionValue + DestinationFileName.Value;
                                                 
                         if (!File.Exists(DestinationFileName.Value)) 
                         { 
@@ -340,7 +340,7 @@ namespace EvbeRen.Patch.Client
                 XAttribute EvbeRenVersion = Item.Attributes().FirstOrDefault(x => x.Name == "EvbeRenVersion");
                 XAttribute KeyValue = Item.Attributes().FirstOrDefault(x => x.Name == "AttachKeyValuePathToDestination");
 
-                bool AttachSomething = false;
+                bool AttachKeyValuePathToDestination = false;
                 string DestinationAdditionValue = "";
 
                 if (EvbeRenVersion != null && KeyValue != null)
@@ -365,7 +365,7 @@ namespace EvbeRen.Patch.Client
                     }
 
                     DestinationAdditionValue = EnvironmentElement.Value;
-                    AttachSomething = true;
+                    AttachKeyValuePathToDestination = true;
                 }
 
                 if (Operation == null)
@@ -387,7 +387,7 @@ namespace EvbeRen.Patch.Client
 
                         if (DestinationFolder == null) { Console.WriteLine("There wasn't a DestinationFolder in setup"); Console.ReadKey(); return false; }
 
-                        if (AttachSomething)
+                        if (AttachKeyValuePathToDestination)
                             DestinationFolder.Value = DestinationAdditionValue + DestinationFolder.Value;
 
                         // Copy only ever creates a new folder. An existing destination is reported
@@ -430,7 +430,7 @@ namespace EvbeRen.Patch.Client
 
                         if (DestinationFolder == null) { Console.WriteLine("There wasn't a DestinationFolder in setup"); Console.ReadKey(); return false; }
 
-                        if (AttachSomething)
+                        if (AttachKeyValuePathToDestination)
                             DestinationFolder.Value = DestinationAdditionValue + DestinationFolder.Value;
 
                         if (!Directory.Exists(DestinationFolder.Value)) { Console.WriteLine("There isn't the destination folder: " + DestinationFolder.Value); Console.ReadKey(); return false; }
@@ -471,7 +471,7 @@ namespace EvbeRen.Patch.Client
                             Console.ReadKey(); return false; 
                         }
 
-                        if (AttachSomething)
+                        if (AttachKeyValuePathToDestination)
                             DestinationFolder.Value = DestinationAdditionValue + DestinationFolder.Value;
                                                 
                         if (!Directory.Exists(DestinationFolder.Value)) 

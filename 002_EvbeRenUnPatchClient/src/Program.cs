@@ -70,7 +70,7 @@ namespace EvbeRen.UnPatch.Client
                 XAttribute EvbeRenVersion = file.Attributes().FirstOrDefault(x => x.Name == "EvbeRenVersion");
                 XAttribute KeyValue = file.Attributes().FirstOrDefault(x => x.Name == "AttachKeyValuePathToDestination");
 
-                bool AttachVersionToPathDestination = false;
+                bool AttachKeyValuePathToDestination = false;
                 String KeyString = "";
 
                 // The prefix is applied only when both attributes are present. With just one of
@@ -107,7 +107,7 @@ namespace EvbeRen.UnPatch.Client
                     // reloads the environment file.
                     KeyString = KeyPath.Value;
 
-                    AttachVersionToPathDestination = true;
+                    AttachKeyValuePathToDestination = true;
 
                 }
 
@@ -142,7 +142,7 @@ namespace EvbeRen.UnPatch.Client
                         // Setup.xml on disk is not saved. Each File element is visited once, so
                         // the prefix is added once. KeyString is joined with no separator, so
                         // "C:\Prod\" + "bin\" gives "C:\Prod\bin\".
-                        if (AttachVersionToPathDestination)
+                        if (AttachKeyValuePathToDestination)
                             DestinationPath.Value = KeyString + DestinationPath.Value;
 
                         try
@@ -184,7 +184,7 @@ namespace EvbeRen.UnPatch.Client
                             return false;
                         }
 
-                        if (AttachVersionToPathDestination)
+                        if (AttachKeyValuePathToDestination)
                             DestinationFileName.Value = KeyString + DestinationFileName.Value;
 
                         try
@@ -229,7 +229,7 @@ namespace EvbeRen.UnPatch.Client
                             return false;
                         }
 
-                        if (AttachVersionToPathDestination)
+                        if (AttachKeyValuePathToDestination)
                             DestinationFileName.Value = KeyString + DestinationFileName.Value;
 
                         try
@@ -280,7 +280,7 @@ namespace EvbeRen.UnPatch.Client
                 XAttribute EvbeRenVersion = folder.Attributes().FirstOrDefault(x => x.Name == "EvbeRenVersion");
                 XAttribute KeyValue = folder.Attributes().FirstOrDefault(x => x.Name == "AttachKeyValuePathToDestination");
 
-                bool AttachVersionToPathDestination = false;
+                bool AttachKeyValuePathToDestination = false;
                 String KeyString = "";
 
                 if (EvbeRenVersion != null && KeyValue != null)
@@ -305,7 +305,7 @@ namespace EvbeRen.UnPatch.Client
                     }
                     KeyString = KeyPath.Value;
 
-                    AttachVersionToPathDestination = true;
+                    AttachKeyValuePathToDestination = true;
 
                 }
 
@@ -334,7 +334,7 @@ namespace EvbeRen.UnPatch.Client
 
                         // Like the file case, this changes the in-memory value only. The key text
                         // is prepended with no separator added.
-                        if (AttachVersionToPathDestination)
+                        if (AttachKeyValuePathToDestination)
                             DestinationFolder.Value = KeyString + DestinationFolder.Value;
 
                         try
@@ -372,7 +372,7 @@ namespace EvbeRen.UnPatch.Client
                             return false;
                         }
 
-                        if (AttachVersionToPathDestination)
+                        if (AttachKeyValuePathToDestination)
                             DestinationFolder.Value = KeyString + DestinationFolder.Value;
 
                         try
@@ -426,7 +426,7 @@ namespace EvbeRen.UnPatch.Client
                             return false;
                         }
 
-                        if (AttachVersionToPathDestination)
+                        if (AttachKeyValuePathToDestination)
                             DestinationFolder.Value = KeyString + DestinationFolder.Value;
 
                         try
