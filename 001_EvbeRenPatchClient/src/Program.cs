@@ -154,9 +154,7 @@ namespace EvbeRen.Patch.Client
                     return false;
                 }
 
-                string op = Operation.Value;
-
-                switch (op)
+                switch (Operation.Value)
                 {
                     case "copy":
                         Console.WriteLine("Starting Copy.");
@@ -376,9 +374,7 @@ namespace EvbeRen.Patch.Client
                 }
 
 
-                string op = Operation.Value;
-
-                switch (op)
+                switch (Operation.Value)
                 {
                     case "copy":
                         Console.WriteLine("Starting Copy.");

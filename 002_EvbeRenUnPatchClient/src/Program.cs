@@ -120,11 +120,9 @@ namespace EvbeRen.UnPatch.Client
                     return false;
                 }
 
-                string OperationString = Operation.Value;
-
                 // An Operation value other than "copy", "replace" or "delete" matches no case, and
                 // the element is skipped without any message. Matching is case-sensitive.
-                switch (OperationString)
+                switch (Operation.Value)
                 {
                     // COPY
                     case "copy":
@@ -316,9 +314,7 @@ namespace EvbeRen.UnPatch.Client
                     return false;
                 }
 
-                string OperationString = Operation.Value;
-
-                switch (OperationString)
+                switch (Operation.Value)
                 {
                     // COPY
                     case "copy":
